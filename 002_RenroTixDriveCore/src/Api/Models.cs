@@ -43,6 +43,7 @@ public sealed class SpaceAccess
     /// <summary>
     /// The flags combine by OR; All is 1|2|4|8 = 15.
     /// </summary>
+    public const int None = 0;
     public const int View = 1;
     public const int Upload = 2;
     public const int Edit = 4;
@@ -118,6 +119,120 @@ public sealed class SpaceAccess
     /// <summary>Never the root, and never a granted folder itself unless access is full.</summary>
     public bool CanChange(string item, int right) =>
         item.Trim('/').Length > 0 && (Full || (!IsOwnFolder(item) && Can(item, right)));
+}
+
+/// <summary>One granted folder of a team member and what may be done in it.</summary>
+public sealed class FolderAccess
+{
+    [JsonPropertyName("path")] public string Path { get; set; } = "";
+    [JsonPropertyName("perms")] public List<string> Perms { get; set; } = new();
+}
+
+public sealed class PlanInfo
+{
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("members")] public int Members { get; set; } = 1;
+}
+
+/// <summary>/app-state: whether this client may run, and what the site wants it to know.</summary>
+public sealed class AppState
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; } = true;
+    [JsonPropertyName("message")] public string Message { get; set; } = "";
+    [JsonPropertyName("update_required")] public bool UpdateRequired { get; set; }
+    [JsonPropertyName("update_available")] public bool UpdateAvailable { get; set; }
+    [JsonPropertyName("latest_version")] public string LatestVersion { get; set; } = "";
+    [JsonPropertyName("notice")] public string? Notice { get; set; }
+    [JsonPropertyName("links")] public SiteLinks Links { get; set; } = new();
+}
+
+/// <summary>A file or folder in a space, live or in the trash.</summary>
+public sealed class DriveEntry
+{
+    [JsonPropertyName("path")] public string Path { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("is_dir")] public bool IsDir { get; set; }
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("hash")] public string? Hash { get; set; }
+    [JsonPropertyName("mtime")] public long Mtime { get; set; }
+    [JsonPropertyName("rev")] public long Rev { get; set; }
+    [JsonPropertyName("deleted")] public bool Deleted { get; set; }
+    [JsonPropertyName("deleted_at")] public string? DeletedAt { get; set; }
+}
+
+public sealed class ListResult
+{
+    [JsonPropertyName("entries")] public List<DriveEntry> Entries { get; set; } = new();
+}
+
+public sealed class VersionInfo
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("created_at")] public string CreatedAt { get; set; } = "";
+    [JsonPropertyName("size")] public long Size { get; set; }
+}
+
+public sealed class VersionsResult
+{
+    [JsonPropertyName("versions")] public List<VersionInfo> Versions { get; set; } = new();
+}
+
+/// <summary>Sign-in answer: a device token, or the ask for a verification code.</summary>
+public sealed class LoginResult
+{
+    [JsonPropertyName("token")] public string? Token { get; set; }
+    [JsonPropertyName("device_id")] public long DeviceId { get; set; }
+    [JsonPropertyName("user")] public LoginUser? User { get; set; }
+    [JsonPropertyName("otp_required")] public bool OtpRequired { get; set; }
+    [JsonPropertyName("otp_ticket")] public string? OtpTicket { get; set; }
+}
+
+public sealed class LoginUser
+{
+    [JsonPropertyName("full_name")] public string FullName { get; set; } = "";
+    [JsonPropertyName("email")] public string Email { get; set; } = "";
+}
+
+/// <summary>The sharing of one item: its link, who may open it, and who asks to.</summary>
+public sealed class Share2State
+{
+    [JsonPropertyName("link")] public ShareLink? Link { get; set; }
+    /// <summary>False when the plan does not allow sharing.</summary>
+    [JsonPropertyName("share")] public bool Share { get; set; }
+    [JsonPropertyName("guests")] public ShareGuests Guests { get; set; } = new();
+    [JsonPropertyName("requests")] public List<SharePerson> Requests { get; set; } = new();
+    [JsonPropertyName("people")] public List<SharePerson> People { get; set; } = new();
+}
+
+public sealed class ShareLink
+{
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+    [JsonPropertyName("access")] public string Access { get; set; } = "restricted";
+    [JsonPropertyName("duration")] public string Duration { get; set; } = "24h";
+    [JsonPropertyName("download")] public bool Download { get; set; } = true;
+    /// <summary>Unix seconds; 0 = no end.</summary>
+    [JsonPropertyName("expires")] public long Expires { get; set; }
+    [JsonPropertyName("opens")] public int Opens { get; set; }
+    [JsonPropertyName("dir")] public bool Dir { get; set; }
+}
+
+public sealed class ShareGuests
+{
+    [JsonPropertyName("used")] public int Used { get; set; }
+    [JsonPropertyName("max")] public int Max { get; set; }
+}
+
+public sealed class SharePerson
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("email")] public string Email { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("message")] public string Message { get; set; } = "";
+    /// <summary>invited, active, expired or requested.</summary>
+    [JsonPropertyName("status")] public string Status { get; set; } = "";
+    /// <summary>Seconds of access left; null = no end.</summary>
+    [JsonPropertyName("left")] public long? Left { get; set; }
+    [JsonPropertyName("perms")] public List<string> Perms { get; set; } = new();
 }
 
 /// <summary>/spaces: plans/spaces plus the app block that gates the client.</summary>

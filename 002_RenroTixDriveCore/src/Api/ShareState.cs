@@ -16,3 +16,9 @@ public sealed class ShareState
     [JsonPropertyName("mode")] public string Mode { get; set; } = "none";
     [JsonPropertyName("invites")] public List<ShareInvite> Invites { get; set; } = new();
 }
+
+public sealed class ShareInvite
+{
+    [JsonPropertyName("email")] public string Email { get; set; } = "";
+    [JsonPropertyName("status")] public string Status { get; set; } = "";
+}
