@@ -51,9 +51,8 @@ public static class SpaceLayout
                 folders[w.Id] = target;
             }
 
-        var aMoved = migrations.Any();
         foreach (var w in missing)
-            folders[w.Id] = Unique(root, w, folders, aMoved);
+            folders[w.Id] = Unique(root, w, folders, false);
         return new LayoutPlan(folders, migrations);
     }
 
@@ -66,8 +65,9 @@ public static class SpaceLayout
             // Another space already mapped to this path counts as a clash, compared
             // case-insensitively after normalising, so "Team" and "team" collide.
             bool clash = taken.Any(kv => kv.Key != w.Id && Same(kv.Value, candidate));
-            // Existing non-empty folders are skipped only when no root contents are being moved;
-            // during a migration a reused name must stay free for the move target.
+            // Existing non-empty folders are skipped, except for the target of a root move: a
+            // root folder of that name moves along into it. Another space's folder stays in the
+            // root during a move, so a new space must not take one that holds files.
             bool busy = !moving && Directory.Exists(candidate) && Directory.EnumerateFileSystemEntries(candidate).Any();
             if (!clash && !busy) return candidate;
         }
