@@ -27,7 +27,7 @@ public static class Installer
     // leaving a second, duplicate one behind.
     public const string LegacyInnoKey = UninstallRoot + "{B5E1F6A2-6C3D-4F1B-9E7A-2D84C1F0A9B3}_is1";
 
-    const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     /// <summary>
     /// Optional diagnostics sink. While it is null, nothing is logged.
@@ -228,6 +228,44 @@ public static class Installer
             RegisterUninstall(total);
             RemoveLegacyInno();
         }
+
+        // Percent bands: InstallerWindow offers cancel only up to Copying and below 86 %, and
+        // nothing after the copy takes the token, so what is done past it is never half undone.
+        progress.Report(new Step(Stage.Preparing, 1, 0, total));
+        await Task.Run(Prepare, ct);
+        await PersistLag(600);
+        ct.ThrowIfCancellationRequested();
+        // Copied beside the old program and moved over it only once whole, so a cancelled or
+        // failed copy never leaves a broken program; FinishUninstall clears a ".new" left behind.
+        var side = InstalledExe + ".new";
+        try
+        {
+            await Task.Run(async () =>
+            {
+                await using (var from = File.OpenRead(SelfPath))
+                await using (var to = File.Create(side))
+                {
+                    var buffer = new byte[1 << 20];
+                    long done = 0;
+                    for (int n; (n = await from.ReadAsync(buffer, ct)) > 0;)
+                    {
+                        await to.WriteAsync(buffer.AsMemory(0, n), ct);
+                        done += n;
+                        progress.Report(new Step(Stage.Copying, 5 + 80.0 * done / Math.Max(1, total), done, total));
+                    }
+                }
+                File.Move(side, InstalledExe, overwrite: true);
+            }, ct);
+        }
+        catch { TryDelete(side); throw; }
+        await PersistLag(400);
+        progress.Report(new Step(Stage.Shortcuts, 90, total, total));
+        AddShortcutsAndStart();
+        await PersistLag(500);
+        progress.Report(new Step(Stage.Finishing, 96, total, total));
+        RegisterLive();
+        await PersistLag(400);
+        progress.Report(new Step(Stage.Done, 100, total, total));
     }
 
     static void RegisterUninstall(long bytes)
