@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using RenroTix.Drive.Core.Api;
 using RenroTix.Drive.Core.Sync;
-using RenroTix.Drive.App.Properties;
 using Binding = System.Windows.Data.Binding;
 
 namespace RenroTix.Drive.App.Controls;
@@ -103,7 +102,7 @@ public static class Ui
     }
 
     /// <summary>An activity row: icon tile · title + meta · trailing action/time (conflicts get a Review button).</summary>
-    public static Border ActivityRow(DateTimeOffset at, string kind, string path, string detail, SpaceInfo space, bool compact = false)
+    public static Border ActivityRow(DateTimeOffset at, string kind, string path, string? detail, SpaceInfo space, bool compact = false)
     {
         // Conflict and error share the warning palette; kinds not listed fall back to the neutral
         // secondary colours.

@@ -67,16 +67,16 @@ public partial class HomePage : UserControl, IRefreshable
             "مرحبًا، " + first);
 
         // Status card
-        var color = state == Core.Sync.SyncState.Synced ? "Success" : state == Core.Sync.SyncState.Syncing ? "Primary" : "Warning";
+        var color = state == Core.Sync.SyncState.Idle ? "Success" : state == Core.Sync.SyncState.Syncing ? "Primary" : "Warning";
         StateBadge.Background = Ui.Brush(color + "Soft");
         StateTitle.Foreground = StateIcon.Foreground = Ui.Brush(color);
-        StateIcon.Kind = state == Core.Sync.SyncState.Synced ? "check" : state == Core.Sync.SyncState.Syncing ? "refresh" : "warning";
-        StateTitle.Text = state == Core.Sync.SyncState.Synced ? Ui.T("Everything is up to date", "كل الملفات محدّثة") : App.StateText(state);
+        StateIcon.Kind = state == Core.Sync.SyncState.Idle ? "check" : state == Core.Sync.SyncState.Syncing ? "refresh" : "warning";
+        StateTitle.Text = state == Core.Sync.SyncState.Idle ? Ui.T("Everything is up to date", "كل الملفات محدّثة") : App.StateText(state);
         StateSub.Text = sync.LastSyncedAt is { } at ? L.F("home.lastsync", TrayPopupWindow.Ago(at)) : L.T("home.never");
         var pause = SyncControls.PauseNote();
         // A pause note, when present, replaces the last-sync line.
         if (pause is { Length: > 0 }) StateSub.Text = pause;
-        SyncControls.Render(BtnSyncCtl, small: false);
+        SyncControls.Render(BtnSyncCtl, primary: false);
 
         // Only spaces selected on this computer are counted. When the space list isn't loaded, the
         // engine's own spaces are used instead.
@@ -142,7 +142,7 @@ public partial class HomePage : UserControl, IRefreshable
         }
         var progress = sync.CurrentProgress;
         // The box also shows while uploading or downloading, even before a current file is known.
-        ProgressBox.Visibility = progress?.CurrentFile is { } || state is Core.Sync.SyncState.Uploading or Core.Sync.SyncState.Downloading
+        ProgressBox.Visibility = progress?.CurrentFile is { } || state is Core.Sync.SyncState.Syncing
             ? Visibility.Visible : Visibility.Collapsed;
         if (progress?.CurrentFile is { } f)
         {

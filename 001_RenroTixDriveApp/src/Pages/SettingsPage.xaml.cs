@@ -406,7 +406,7 @@ public partial class SettingsPage : UserControl, IRefreshable
         // With no selection, 4 parallel transfers are saved.
         _s.ParallelTransfers = BwPar.SelectedItem is int n ? n : 4;
         _s.Save();
-        if (App.S.Spaces is { } full) App.S.Sync.Apply(full, force: true);   // next transfer picks the new limits up
+        if (App.S.Spaces is { } full) App.S.Sync.Apply(full, startEngines: true);   // next transfer picks the new limits up
         else await App.Instance.StartSyncAsync();
         BwSaved.Visibility = Visibility.Visible;
     }
@@ -460,7 +460,7 @@ public partial class SettingsPage : UserControl, IRefreshable
         var result = await StartupRegistration.SetAsync(on);
         // Nothing more happens when the user turned startup off or when Windows accepted the
         // change. Only a refused switch-on is handled below.
-        if (!on || result is not (StartupState.Disabled or StartupState.OffByPolicy)) return;
+        if (!on || result is not (StartupState.OffByUser or StartupState.OffByPolicy)) return;
 
         // The user (or the organisation) has switched it off in Windows: do not fight that.
         _loading = true;

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using RenroTix.Drive.Core.Windows;
 
 namespace RenroTix.Drive.App.Services;
 

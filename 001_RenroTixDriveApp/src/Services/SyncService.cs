@@ -1,3 +1,4 @@
+using System.IO;
 using RenroTix.Drive.Core;
 using RenroTix.Drive.Core.Api;
 using RenroTix.Drive.Core.Sync;
@@ -43,7 +44,7 @@ public sealed class SyncService : IDisposable
                 var states = _engines.Values.Select(v => v.engine.State).ToList();
                 if (states.Contains(SyncState.Error)) return SyncState.Error;
                 if (states.Contains(SyncState.Syncing)) return SyncState.Syncing;
-                if (states.Contains(SyncState.ActionRequired)) return SyncState.ActionRequired;
+                if (states.Contains(SyncState.NeedsAttention)) return SyncState.NeedsAttention;
                 if (states.Contains(SyncState.Offline)) return SyncState.Offline;
                 return SyncState.Idle;
             }
@@ -411,12 +412,12 @@ public sealed class SyncService : IDisposable
     }
 
     /// <summary>Recent activity across all spaces, newest first.</summary>
-    public List<(DateTimeOffset at, string action, string path, string device, SpaceInfo space)> RecentActivity(int limit = 100)
+    public List<(DateTimeOffset at, string kind, string path, string? detail, SpaceInfo space)> RecentActivity(int limit = 100)
     {
         lock (_lock)
             return _engines.Values
                 .SelectMany(v => v.index.RecentActivity(limit)
-                    .Select(a => (a.at, a.action, a.path, a.device, space: v.space)))
+                    .Select(a => (a.at, a.kind, a.path, a.detail, space: v.space)))
                 .OrderByDescending(a => a.at).Take(limit).ToList();
     }
 

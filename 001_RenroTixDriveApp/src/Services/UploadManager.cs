@@ -236,11 +236,11 @@ public sealed class UploadManager : IDisposable
             job.BytesDone = Math.Min(job.BytesTotal, confirmed + partial);
             job.Phase = engine.State switch
             {
-                SyncState.PausedByUser => UploadPhase.Waiting,
+                SyncState.Paused => UploadPhase.Waiting,
                 SyncState.Offline => UploadPhase.Waiting,
                 _ => UploadPhase.Uploading,
             };
-            job.Message = engine.State == SyncState.PausedByUser
+            job.Message = engine.State == SyncState.Paused
                 ? T("Upload waiting — syncing is paused", "الرفع بالانتظار — المزامنة متوقفة مؤقتاً")
                 : engine.State == SyncState.Offline
                     ? T("Upload waiting for the connection", "الرفع بانتظار الاتصال")

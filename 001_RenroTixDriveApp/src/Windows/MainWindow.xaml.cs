@@ -241,9 +241,9 @@ namespace RenroTix.Drive.App.Windows
             // hors ligne/en attente → état ambre de la sidebar
             string tone = s switch
             {
-                SyncState.Synced => "Success",
+                SyncState.Idle => "Success",
                 SyncState.Paused => "Primary",
-                SyncState.Syncing or SyncState.Offline or SyncState.Backoff => "Warning",
+                SyncState.Syncing or SyncState.Offline => "Warning",
                 _ => "Danger"
             };
             StatePill.Background = Ui.Brush(tone + "Soft");
@@ -265,8 +265,8 @@ namespace RenroTix.Drive.App.Windows
 
         public static string UsageColor(int percent) => StorageUsage.Level(percent) switch
         {
-            UsageLevel.Medium => "UsageYellow",
-            UsageLevel.High => "UsageRed",
+            UsageLevel.Yellow => "UsageYellow",
+            UsageLevel.Red => "UsageRed",
             _ => "UsageGreen"
         };
 

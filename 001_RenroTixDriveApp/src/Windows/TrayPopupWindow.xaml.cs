@@ -51,8 +51,8 @@ public partial class TrayPopupWindow : Window
         Status.Text = sync.Conflicts > 0 ? Ui.T(sync.Conflicts == 1 ? "1 file needs attention" : $"{sync.Conflicts} files need attention", $"{sync.Conflicts} ملفات تحتاج مراجعة") : App.StateText(state);
         Status.Foreground = state switch
         {
-            SyncState.Synced => (Brush)FindResource("Success"),
-            SyncState.Conflict or SyncState.NeedsAttention => (Brush)FindResource("Warning"),
+            SyncState.Idle => (Brush)FindResource("Success"),
+            SyncState.NeedsAttention => (Brush)FindResource("Warning"),
             SyncState.Offline or SyncState.Paused => (Brush)FindResource("Warning"),
             _ => (Brush)FindResource("Primary"),
         };
@@ -107,7 +107,7 @@ public partial class TrayPopupWindow : Window
         var items = sync.RecentActivity(5);
         Empty.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var a in items)
-            Recent.Children.Add(Ui.ActivityRow(a.Time, a.Kind, a.Message, a.Path, a.Space, compact: true));
+            Recent.Children.Add(Ui.ActivityRow(a.at, a.kind, a.path, a.detail, a.space, compact: true));
     }
 
     public static string KindIcon(string kind) => kind switch
