@@ -29,6 +29,6 @@ public partial class ActivityPage : UserControl, IRefreshable
         var items = App.S.Sync.RecentActivity();
         Empty.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var a in items)
-            Recent.Children.Add(Ui.ActivityRow(a.Time, a.Kind, a.Path, a.Message, a.Space));
+            Recent.Children.Add(Ui.ActivityRow(a.at, a.kind, a.path, a.detail, a.space));
     }
 }
