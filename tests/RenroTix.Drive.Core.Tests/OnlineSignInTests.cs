@@ -1,0 +1,66 @@
+using RenroTix.Drive.Core.Api;
+using Xunit;
+
+namespace RenroTix.Drive.Core.Tests;
+
+/// <summary>Sign-in, sign-out and the app-state gate against the stand-in server.</summary>
+public class OnlineSignInTests
+{
+    [Fact]
+    public async Task SignInWithAVerificationCode()
+    {
+        await using var f = await ServerFixture.StartAsync(s => s.Account.AskCode = true);
+        var api = f.Client();
+
+        var wrong = await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(ServerFixture.Email, "wrong"));
+        Assert.NotNull(wrong.Field("password"));
+
+        var first = await api.LoginAsync(ServerFixture.Email, ServerFixture.Password);
+        Assert.True(first.OtpRequired);
+        Assert.Null(first.Token);
+        var badCode = await Assert.ThrowsAsync<ApiException>(() => api.VerifyCodeAsync(first.OtpTicket!, "x"));
+        Assert.NotNull(badCode.Field("code"));
+
+        await api.ResendCodeAsync(first.OtpTicket!);
+        var done = await api.VerifyCodeAsync(first.OtpTicket!, f.LastCode());
+        Assert.Equal(("Test Owner", ServerFixture.Email), (done.User!.FullName, done.User.Email));
+        api.SetToken(done.Token);
+        Assert.Equal(2, (await api.GetSpacesAsync()).Spaces.Count);
+    }
+
+    [Fact]
+    public async Task ARevokedTokenIsUnauthorized()
+    {
+        await using var f = await ServerFixture.StartAsync();
+        var api = await f.SignedInAsync();
+        var a = f.Engine(api, await ServerFixture.SpaceAsync(api), "a");
+        await a.SyncOnceAsync();
+
+        await api.LogoutAsync();
+
+        var ex = await Assert.ThrowsAsync<ApiException>(() => a.SyncOnceAsync());
+        Assert.True(ex.IsUnauthorized);
+        Assert.Equal("unauthorized", (await Assert.ThrowsAsync<ApiException>(() => f.Client().GetSpacesAsync())).Code);
+    }
+
+    [Theory]
+    [InlineData(true, "0.0.0", null)]
+    [InlineData(false, "0.0.0", "app_disabled")]
+    [InlineData(true, "999.0.0", "update_required")]
+    public async Task AppStateGatesTheClient(bool enabled, string minimum, string? refusal)
+    {
+        await using var f = await ServerFixture.StartAsync(s =>
+        {
+            s.App.Enabled = enabled;
+            s.App.MinimumVersion = minimum;
+            s.App.LatestVersion = "999.0.0";
+        });
+        var api = f.Client();
+
+        var st = await api.GetAppStateAsync();
+        Assert.Equal((enabled, refusal == "update_required", true), (st.Enabled, st.UpdateRequired, st.UpdateAvailable));
+        var login = api.LoginAsync(ServerFixture.Email, ServerFixture.Password);
+        if (refusal is null) Assert.NotNull((await login).Token);
+        else Assert.True((await Assert.ThrowsAsync<ApiException>(() => login)).IsBlockedByServer);
+    }
+}
