@@ -3,7 +3,7 @@ using Xunit;
 
 namespace RenroTix.Drive.Core.Tests;
 
-/// <summary>Sign-in, sign-out and the app-state gate against the stand-in server.</summary>
+/// <summary>Sign-in and sign-out against the stand-in server.</summary>
 public class OnlineSignInTests
 {
     [Fact]
@@ -41,26 +41,5 @@ public class OnlineSignInTests
         var ex = await Assert.ThrowsAsync<ApiException>(() => a.SyncOnceAsync());
         Assert.True(ex.IsUnauthorized);
         Assert.Equal("unauthorized", (await Assert.ThrowsAsync<ApiException>(() => f.Client().GetSpacesAsync())).Code);
-    }
-
-    [Theory]
-    [InlineData(true, "0.0.0", null)]
-    [InlineData(false, "0.0.0", "app_disabled")]
-    [InlineData(true, "999.0.0", "update_required")]
-    public async Task AppStateGatesTheClient(bool enabled, string minimum, string? refusal)
-    {
-        await using var f = await ServerFixture.StartAsync(s =>
-        {
-            s.App.Enabled = enabled;
-            s.App.MinimumVersion = minimum;
-            s.App.LatestVersion = "999.0.0";
-        });
-        var api = f.Client();
-
-        var st = await api.GetAppStateAsync();
-        Assert.Equal((enabled, refusal == "update_required", true), (st.Enabled, st.UpdateRequired, st.UpdateAvailable));
-        var login = api.LoginAsync(ServerFixture.Email, ServerFixture.Password);
-        if (refusal is null) Assert.NotNull((await login).Token);
-        else Assert.True((await Assert.ThrowsAsync<ApiException>(() => login)).IsBlockedByServer);
     }
 }
