@@ -38,6 +38,10 @@ public class OnlineSyncTests
         await b.SyncOnceAsync();
         await a.SyncOnceAsync();
         Assert.Equal(1, b.PendingConflicts);
+        // Reviewed (the Activity page), the conflict no longer holds the state after a pass.
+        b.MarkConflictsReviewed();
+        await b.SyncOnceAsync();
+        Assert.Equal(SyncState.Idle, b.State);
         foreach (var e in new[] { a, b })
         {
             Assert.Equal("from a", Read(e, "notes.txt"));
@@ -92,6 +96,25 @@ public class OnlineSyncTests
         Assert.Equal(0, a.PendingMassDelete);
         Assert.Equal(0, await InCloud());
         Assert.Equal(30, (await api.TrashAsync(sp.Id)).Entries.Count);
+    }
+
+    [Fact]
+    public async Task AFolderTickedAgainIsDownloaded()
+    {
+        await using var f = await ServerFixture.StartAsync();
+        var api = await f.SignedInAsync();
+        var sp = await ServerFixture.SpaceAsync(api);
+        var b = f.Engine(api, sp, "b");
+        b.Options.ExcludedFolders.Add("photos");
+        await ServerFixture.PutAsync(api, sp.Id, "photos/cat.txt", "cat");
+        await b.SyncOnceAsync();
+        Assert.False(File.Exists(b.ToLocal("photos/cat.txt")));
+
+        // As SyncService.Apply does when the folder leaves the exclusions.
+        b.Options.ExcludedFolders.Clear();
+        await b.RestoreMissingAsync();
+        await b.SyncOnceAsync();
+        Assert.Equal("cat", Read(b, "photos/cat.txt"));
     }
 
     [Fact]

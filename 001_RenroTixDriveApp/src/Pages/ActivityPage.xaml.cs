@@ -16,7 +16,8 @@ public partial class ActivityPage : UserControl, IRefreshable
         InitializeComponent();
         Empty.Text = L.T("activity.empty");
         // As on Home: subscribed only while on screen, so a page off screen gets no sync events.
-        Loaded += (_, _) => { App.S.Sync.Changed += OnChanged; Refresh(); };
+        // This page is where the Review buttons lead, so showing it marks the conflicts reviewed.
+        Loaded += (_, _) => { App.S.Sync.MarkConflictsReviewed(); App.S.Sync.Changed += OnChanged; Refresh(); };
         Unloaded += (_, _) => App.S.Sync.Changed -= OnChanged;
     }
 

@@ -216,8 +216,12 @@ public sealed class SyncService : IDisposable
                 // a settings change does not restart a running sync.
                 if (_engines.TryGetValue(sp.Id, out var existing) && existing.engine.Root == root)
                 {
+                    // The engine moved its cursor past an excluded folder's changes, so a folder
+                    // ticked again is only downloaded when the whole space is read again.
+                    bool ticked = existing.engine.Options.ExcludedFolders.Except(Excluded(sp.Id), StringComparer.OrdinalIgnoreCase).Any();
                     existing.engine.Options.ExcludedFolders.Clear();
                     foreach (var f in Excluded(sp.Id)) existing.engine.Options.ExcludedFolders.Add(f);
+                    if (ticked) _ = existing.engine.RestoreMissingAsync();
                     // Settings are in kilobytes per second; 512 becomes 524288 bytes per second.
                     existing.engine.Options.UploadBytesPerSecond = _s.Settings.UploadKbps * 1024L;
                     existing.engine.Options.DownloadBytesPerSecond = _s.Settings.DownloadKbps * 1024L;

@@ -301,6 +301,20 @@ public sealed class UploadManager : IDisposable
 
         void OnEngineState(object? _, SyncState __) => Refresh();
 
+        // The engine may upload a file while the copy still runs, before the handlers above are
+        // attached; such a file is already in the index with its size, so it is settled here.
+        // Callers hold the pending lock.
+        void SettleIndexed()
+        {
+            var index = _s.Sync.IndexFor(job.Space.Id);
+            foreach (var (r, size) in pending.Where(p => index?.Get(p.Key)?.LocalSize == p.Value).ToList())
+            {
+                pending.Remove(r);
+                confirmed += size;
+                job.FilesDone++;
+            }
+        }
+
         engine.Activity += OnActivity;
         engine.ProgressChanged += OnEngineProgress;
         engine.StateChanged += OnEngineState;
@@ -328,6 +342,7 @@ public sealed class UploadManager : IDisposable
             List<string> gone;
             lock (pending)
             {
+                SettleIndexed();
                 // A file deleted locally before upload would never get an outcome from the engine,
                 // so it is counted as failed here.
                 gone = pending.Keys.Where(r => !File.Exists(engine.ToLocal(r))).ToList();
@@ -345,7 +360,7 @@ public sealed class UploadManager : IDisposable
         catch (TaskCanceledException)
         {
             List<string> left;
-            lock (pending) left = pending.Keys.ToList();
+            lock (pending) { SettleIndexed(); left = pending.Keys.ToList(); }
             // Only files still pending are deleted; files already uploaded stay. A file that
             // cannot be deleted is left in place.
             foreach (var r in left) { try { File.Delete(engine.ToLocal(r)); } catch { } }
