@@ -304,12 +304,19 @@ public partial class App : Application
         // Without a PIN there is nothing to unlock with.
         if (!S.Pin.IsEnabled) return;
         _locked = true;
-        foreach (var w in Windows.OfType<Window>().Where(w => w.IsVisible && w is not LockWindow).ToList())
+        var visible = Windows.OfType<Window>().Where(w => w.IsVisible && w is not LockWindow).ToList();
+        foreach (var w in visible)
         {
+            // Closing a dialog closes the windows it owns, so one may be gone by its turn.
+            if (!w.IsVisible) continue;
+            // Hidden, a dialog would end and come back after the unlock as an ordinary window whose
+            // buttons throw when they set DialogResult. So a dialog is ended here as a cancel; only
+            // a window that was not shown as a dialog refuses DialogResult and is hidden.
+            try { w.DialogResult = false; continue; } catch (InvalidOperationException) { }
             _hidden.Add(w);
             w.Hide();
         }
-        if (_hidden.Count > 0) ShowLock();
+        if (visible.Count > 0) ShowLock();
     }
 
     /// <summary>While locked, a window asked for waits for the unlock and LockWindow comes instead.</summary>

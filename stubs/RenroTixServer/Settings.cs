@@ -48,7 +48,7 @@ public sealed class TeamSettings
     public string Name { get; set; } = "Team";
     public string Owner { get; set; } = "Team owner";
     public int Members { get; set; } = 5;
-    public string Role { get; set; } = "editor";
+    public string Role { get; set; } = "member";
     public bool CanShare { get; set; } = true;
     /// <summary>Granted folders (created in the space when missing) and their perms: upload, edit, delete.</summary>
     public List<FolderAccess> Folders { get; set; } = new();

@@ -31,7 +31,7 @@ public sealed class ServerFixture : IAsyncDisposable
             Account = { Email = Email, Password = Password, FullName = "Test Owner" },
             Team =
             {
-                Role = "editor",
+                Role = "member",
                 Folders =
                 {
                     new FolderAccess { Path = "Shared", Perms = ["upload", "edit", "delete"] },

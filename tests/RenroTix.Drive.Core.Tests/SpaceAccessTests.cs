@@ -11,7 +11,7 @@ public sealed class SpaceAccessTests
         Folders = grants.Select(g => new FolderAccess { Path = g.path, Perms = [.. g.perms] }).ToList(),
     };
 
-    static readonly SpaceAccess Editor = Member("editor",
+    static readonly SpaceAccess Editor = Member("member",
         ("docs", ["upload"]), ("docs/team", ["delete"]), ("/media/", ["edit", "share"]));
 
     [Theory]
@@ -37,7 +37,7 @@ public sealed class SpaceAccessTests
     [InlineData("projects/2024/q1/x", false)]
     [InlineData("project", false)]
     public void IsAncestorOnlyAboveAGrant(string path, bool above) =>
-        Assert.Equal(above, Member("editor", ("projects/2024/q1", ["edit"])).IsAncestor(path));
+        Assert.Equal(above, Member("member", ("projects/2024/q1", ["edit"])).IsAncestor(path));
 
     [Theory]
     [InlineData("docs/a.txt", SpaceAccess.Edit, false)]
@@ -46,7 +46,7 @@ public sealed class SpaceAccessTests
     [InlineData("docs", SpaceAccess.Delete, false)] // the granted folder itself
     [InlineData("", SpaceAccess.Delete, false)]
     public void CanChangeInsideAGrantOnly(string item, int right, bool allowed) =>
-        Assert.Equal(allowed, Member("editor", ("docs", ["upload", "delete"])).CanChange(item, right));
+        Assert.Equal(allowed, Member("member", ("docs", ["upload", "delete"])).CanChange(item, right));
 
     [Fact]
     public void FullAccessIgnoresTheFolderListButNotTheRoot()

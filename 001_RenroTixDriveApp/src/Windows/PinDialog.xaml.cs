@@ -48,7 +48,8 @@ public partial class PinDialog : Window
 
     private void Confirm_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) Ok_Click(sender, e);
+        // Handled, so the default button does not run Ok_Click a second time for the same key.
+        if (e.Key == Key.Enter) { e.Handled = true; Ok_Click(sender, e); }
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e)

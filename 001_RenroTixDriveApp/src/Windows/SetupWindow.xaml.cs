@@ -245,6 +245,8 @@ public partial class SetupWindow : Window
                 }
                 st.SetupDone = true;
                 st.Save();
+                // The Run value follows the box, as in Settings.
+                await StartupRegistration.SetAsync(st.LaunchAtStartup);
                 // Set before the sync starts, so closing the window mid-sync still completes
                 // RunAsync with true.
                 _done = true;
