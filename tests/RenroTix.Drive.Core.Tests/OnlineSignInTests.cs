@@ -1,4 +1,5 @@
 using RenroTix.Drive.Core.Api;
+using RenroTix.Drive.Core.Sync;
 using Xunit;
 
 namespace RenroTix.Drive.Core.Tests;
@@ -41,5 +42,20 @@ public class OnlineSignInTests
         var ex = await Assert.ThrowsAsync<ApiException>(() => a.SyncOnceAsync());
         Assert.True(ex.IsUnauthorized);
         Assert.Equal("unauthorized", (await Assert.ThrowsAsync<ApiException>(() => f.Client().GetSpacesAsync())).Code);
+
+        // Its loop shows the lost sign-in; signed in again, the next pass clears it.
+        a.Start();
+        await Until(() => a.Errors.ContainsKey("__auth"));
+        a.Stop();
+        api.SetToken((await api.LoginAsync(ServerFixture.Email, ServerFixture.Password)).Token);
+        var before = a.LastSyncedAt;
+        a.Start();
+        await Until(() => a.LastSyncedAt != before && a.State != SyncState.Syncing);
+        Assert.Equal(SyncState.Idle, a.State);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
     }
 }

@@ -66,6 +66,54 @@ public class OnlineSyncTests
     }
 
     [Fact]
+    public async Task ALocalFileInTheWayIsKeptAsAConflictCopyEachTime()
+    {
+        await using var f = await ServerFixture.StartAsync();
+        var api = await f.SignedInAsync();
+        var sp = await ServerFixture.SpaceAsync(api);
+        var b = f.Engine(api, sp, "b");
+        // Twice on one day, so the second copy can't take the first one's name.
+        for (var i = 1; i <= 2; i++)
+        {
+            Write(b, "a.txt", "mine " + i);
+            await ServerFixture.PutAsync(api, sp.Id, "a.txt", "cloud " + i);
+            await b.SyncOnceAsync();
+            Assert.Equal("cloud " + i, Read(b, "a.txt"));
+            await api.DeleteAsync(sp.Id, "a.txt");
+            await b.SyncOnceAsync();
+        }
+        Assert.Equal(["mine 1", "mine 2"], Directory.GetFiles(b.Root, "a (conflicted copy*").Select(File.ReadAllText).Order());
+    }
+
+    [Fact]
+    public async Task DownloadsGetPastLeftoversAndFailures()
+    {
+        await using var f = await ServerFixture.StartAsync();
+        var api = await f.SignedInAsync();
+        var sp = await ServerFixture.SpaceAsync(api);
+        var b = f.Engine(api, sp, "b");
+        var failed = new List<string>();
+        b.Activity += (_, a) => { if (a.Kind == "error") failed.Add(a.Path); };
+
+        // A longer part file left from an earlier download of this path is not taken as its start.
+        await ServerFixture.PutAsync(api, sp.Id, "short.txt", "new");
+        Write(b, "short.txt.hgpart", "an older, longer file");
+        // A folder where the part file goes makes this download fail until it is gone.
+        await ServerFixture.PutAsync(api, sp.Id, "later.txt", "later");
+        Directory.CreateDirectory(b.ToLocal("later.txt.hgpart"));
+        await b.SyncOnceAsync();
+        Assert.Equal("new", Read(b, "short.txt"));
+        Assert.DoesNotContain("short.txt", failed);
+        Assert.False(File.Exists(b.ToLocal("later.txt")));
+
+        // The failed change is read again, and its error goes once it arrives.
+        Directory.Delete(b.ToLocal("later.txt.hgpart"));
+        await b.SyncOnceAsync();
+        Assert.Equal("later", Read(b, "later.txt"));
+        Assert.Equal(SyncState.Idle, b.State);
+    }
+
+    [Fact]
     public async Task MassDeleteIsHeldThenRestoredOrConfirmed()
     {
         await using var f = await ServerFixture.StartAsync();

@@ -25,6 +25,16 @@ public sealed class ProtectedSecretStoreTests : IDisposable
     }
 
     [Fact]
+    public void ACopyOfTheSecretsFileAloneDoesNotOpen()
+    {
+        new ProtectedSecretStore(SecretsFile).Set("token", "abc");
+        var copy = Path.Combine(_dir, "copy", "secrets.bin");
+        Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+        File.Copy(SecretsFile, copy);
+        Assert.Null(new ProtectedSecretStore(copy).Get("token"));
+    }
+
+    [Fact]
     public void AlteredFileStartsEmptyAndTheNextSetReplacesIt()
     {
         new ProtectedSecretStore(SecretsFile).Set("token", "abc");

@@ -56,10 +56,11 @@ public sealed class SpaceLayoutTests : IDisposable
     {
         // Their files are already there, so a non-empty folder of that name is theirs.
         Files("Photos/old.jpg");
-        var plan = SpaceLayout.Plan(Root, [new SpaceRef(1, "Personal"), new SpaceRef(4, "Photos")], NoFolders, _ => true);
+        var plan = SpaceLayout.Plan(Root, [new SpaceRef(1, "Personal"), new SpaceRef(4, "Photos"), new SpaceRef(5, "personal")], NoFolders, _ => true);
         Assert.Empty(plan.Moves);
         Assert.Equal(At("Personal"), plan.Folders[1]);
         Assert.Equal(At("Photos"), plan.Folders[4]);
+        Assert.Equal(At("personal (2)"), plan.Folders[5]); // two spaces never share a folder
     }
 
     [Theory]

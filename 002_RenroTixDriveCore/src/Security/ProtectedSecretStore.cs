@@ -16,10 +16,10 @@ namespace RenroTix.Drive.Core.Security;
 /// this machine, no key management needed.
 ///
 /// Linux / macOS: no OS keystore is promised, so the blob is sealed with
-/// AES-256-GCM under a key derived (PBKDF2, from machine name + user +
-/// RenroTix entropy). That binds the secret to this machine and account and
-/// detects tampering; it is not a defence against an attacker who already
-/// owns the account.
+/// AES-256-GCM under a random key kept beside it in a file only this user may
+/// read. A copy of the secrets file alone, or another local user, opens
+/// nothing, and tampering is detected; it is not a defence against an attacker
+/// who already owns the account.
 /// </summary>
 public sealed class ProtectedSecretStore : ISecretStore
 {
@@ -59,8 +59,10 @@ public sealed class ProtectedSecretStore : ISecretStore
         try
         {
             // On any failure the store starts empty, and the next Set overwrites the old file.
-            var plain = Unprotect(File.ReadAllBytes(_file));
+            var plain = Unprotect(File.ReadAllBytes(_file), out var named);
             _data = JsonSerializer.Deserialize<Dictionary<string, string>>(plain) ?? new();
+            // A file sealed under the name-derived key of earlier versions is sealed again at once.
+            if (named) Save();
         }
         catch
         {
@@ -83,16 +85,18 @@ public sealed class ProtectedSecretStore : ISecretStore
         CryptographicOperations.ZeroMemory(plain);
     }
 
-    private static byte[] Protect(byte[] plain)
+    private byte[] Protect(byte[] plain)
     {
         if (OperatingSystem.IsWindows()) return ProtectWindows(plain);
-        return AesSeal(plain);
+        return AesSeal(plain, FileKey());
     }
 
-    private static byte[] Unprotect(byte[] sealedBytes)
+    private byte[] Unprotect(byte[] sealedBytes, out bool named)
     {
+        named = false;
         if (OperatingSystem.IsWindows()) return UnprotectWindows(sealedBytes);
-        return AesOpen(sealedBytes);
+        try { return AesOpen(sealedBytes, FileKey()); }
+        catch (AuthenticationTagMismatchException) { named = true; return AesOpen(sealedBytes, MachineKey()); }
     }
 
     [SupportedOSPlatform("windows")]
@@ -104,8 +108,23 @@ public sealed class ProtectedSecretStore : ISecretStore
         System.Security.Cryptography.ProtectedData.Unprotect(sealedBytes, Entropy, DataProtectionScope.CurrentUser);
 
     /// <summary>
-    /// The key is derived again on every seal and open. A changed machine name or user name yields
-    /// another key, so the old file no longer opens and Load starts empty.
+    /// 32 random bytes in "{file}.key", made on first use readable and writable by this user alone.
+    /// A lost key file means the secrets no longer open and Load starts empty.
+    /// </summary>
+    private byte[] FileKey()
+    {
+        var keyFile = _file + ".key";
+        if (File.Exists(keyFile)) return File.ReadAllBytes(keyFile);
+        var key = RandomNumberGenerator.GetBytes(32);
+        using (var fs = new FileStream(keyFile, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write,
+                   UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+            fs.Write(key);
+        return key;
+    }
+
+    /// <summary>
+    /// The key earlier versions sealed with, derived from the machine and user names anyone can
+    /// read; it only opens such a file so that it can be sealed again under FileKey.
     /// </summary>
     private static byte[] MachineKey() =>
         Rfc2898DeriveBytes.Pbkdf2(
@@ -115,13 +134,13 @@ public sealed class ProtectedSecretStore : ISecretStore
             HashAlgorithmName.SHA256,
             32);
 
-    private static byte[] AesSeal(byte[] plain)
+    private static byte[] AesSeal(byte[] plain, byte[] key)
     {
         // Each save uses a fresh random 12-byte nonce.
         var nonce = RandomNumberGenerator.GetBytes(12);
         var tag = new byte[16];
         var cipher = new byte[plain.Length];
-        using var gcm = new AesGcm(MachineKey(), 16);
+        using var gcm = new AesGcm(key, 16);
         // Entropy is bound as associated data, so opening fails unless the same bytes are
         // supplied.
         gcm.Encrypt(nonce, plain, cipher, tag, Entropy);
@@ -130,14 +149,14 @@ public sealed class ProtectedSecretStore : ISecretStore
         return nonce.Concat(tag).Concat(cipher).ToArray();
     }
 
-    private static byte[] AesOpen(byte[] sealedBytes)
+    private static byte[] AesOpen(byte[] sealedBytes, byte[] key)
     {
         // A file shorter than 28 bytes throws here, and Load catches it.
         var nonce = sealedBytes[..12];
         var tag = sealedBytes[12..28];
         var cipher = sealedBytes[28..];
         var plain = new byte[cipher.Length];
-        using var gcm = new AesGcm(MachineKey(), 16);
+        using var gcm = new AesGcm(key, 16);
         // Decrypt throws on a wrong key or any altered byte instead of returning garbage.
         gcm.Decrypt(nonce, cipher, tag, plain, Entropy);
         return plain;

@@ -25,11 +25,12 @@ public static class SpaceLayout
         {
             var withData = wanted.Where(w => hasIndex(w.Id)).ToList();
             // Exactly one space with an index keeps the root, so its existing files stay in place;
-            // two or more each get a labelled sub-folder.
+            // two or more each get a labelled sub-folder, which may already hold their files but is
+            // never one another space took.
             if (withData.Count == 1)
                 folders[withData[0].Id] = root;
             else foreach (var w in withData)
-                folders[w.Id] = Path.Combine(root, SafeName(w.Label.Length > 0 ? w.Label : "Space " + w.Id));
+                folders[w.Id] = Unique(root, w, folders, true);
         }
 
         var missing = wanted.Where(w => !folders.ContainsKey(w.Id)).ToList();
@@ -65,9 +66,10 @@ public static class SpaceLayout
             // Another space already mapped to this path counts as a clash, compared
             // case-insensitively after normalising, so "Team" and "team" collide.
             bool clash = taken.Any(kv => kv.Key != w.Id && Same(kv.Value, candidate));
-            // Existing non-empty folders are skipped, except for the target of a root move: a
-            // root folder of that name moves along into it. Another space's folder stays in the
-            // root during a move, so a new space must not take one that holds files.
+            // Existing non-empty folders are skipped, except for the target of a root move (a
+            // root folder of that name moves along into it) and for a space whose files are
+            // already there. Another space's folder stays in the root during a move, so a new
+            // space must not take one that holds files.
             bool busy = !moving && Directory.Exists(candidate) && Directory.EnumerateFileSystemEntries(candidate).Any();
             if (!clash && !busy) return candidate;
         }

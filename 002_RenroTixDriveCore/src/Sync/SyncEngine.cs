@@ -449,8 +449,18 @@ public sealed class SyncEngine : IDisposable
             // moved. Two passes are enough to reach a fixed point.
             await PullRemoteAsync(ct);
             await PushLocalAsync(ct);
+            // Changes that failed to apply are read again once local deletes have gone up, so
+            // nothing deleted here comes back.
+            if (long.TryParse(_index.GetMeta("retry"), out var retry))
+            {
+                _index.SetMeta("retry", "");
+                if (retry < _index.Cursor) _index.Cursor = retry;
+            }
             await PullRemoteAsync(ct);
 
+            // A pass that got through shows the sign-in works and the server no longer blocks it.
+            _errors.TryRemove("__auth", out _);
+            _errors.TryRemove("__blocked", out _);
             LastSyncedAt = DateTimeOffset.Now;
             State = _errors.IsEmpty && PendingConflicts == 0 ? SyncState.Idle : SyncState.NeedsAttention;
             Report(file: null, done: 0, total: 0, queue: 0, up: false);
@@ -482,6 +492,7 @@ public sealed class SyncEngine : IDisposable
     private async Task PullRemoteAsync(CancellationToken ct)
     {
         var since = _index.Cursor;
+        long? failedFrom = null;
         while (true)
         {
             var res = await _api.ChangesAsync(SpaceId, since, 500, ct);
@@ -510,17 +521,18 @@ public sealed class SyncEngine : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
                 if (IsIgnored(e.Path)) continue;
-                try { await ApplyRemoteAsync(e, ct); }
-                catch (ApiException ex) { _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
-                catch (IOException ex)  { _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
-                catch (UnauthorizedAccessException ex) { _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
+                try { await ApplyRemoteAsync(e, ct); _errors.TryRemove(e.Path, out _); }
+                catch (ApiException ex) { failedFrom ??= since; _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
+                catch (IOException ex)  { failedFrom ??= since; _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
+                catch (UnauthorizedAccessException ex) { failedFrom ??= since; _errors[e.Path] = ex.Message; Log("error", e.Path, ex.Message); }
             }
             // The cursor moves past each batch even if some entries failed; their errors are
-            // recorded in the error list instead.
+            // recorded in the error list, and the batch is noted to be read again (SyncOnceAsync).
             since = res.NextRev;
             _index.Cursor = since;
             if (!res.HasMore) break;
         }
+        if (failedFrom is { } from) _index.SetMeta("retry", from.ToString());
     }
 
     private async Task ApplyRemoteAsync(DriveEntry e, CancellationToken ct)
@@ -639,14 +651,17 @@ public sealed class SyncEngine : IDisposable
         await DownloadFileAsync(e, local, ct);
     }
 
-    private static string ConflictName(string rel)
+    private string ConflictName(string rel)
     {
         // Keeps the folder part with its trailing slash, so "a/b.txt" becomes "a/b (conflicted
-        // copy <date> <machine>).txt".
+        // copy <date> <machine>).txt"; a later conflict the same day adds a number: "… <machine> 2)".
         var dir = rel.Contains('/') ? rel[..(rel.LastIndexOf('/') + 1)] : "";
         var stem = Path.GetFileNameWithoutExtension(rel);
         var ext = Path.GetExtension(rel);
-        return $"{dir}{stem} (conflicted copy {DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)} {Environment.MachineName}){ext}";
+        var copy = $"{dir}{stem} (conflicted copy {DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)} {Environment.MachineName}";
+        var name = copy + ")" + ext;
+        for (var n = 2; Path.Exists(ToLocal(name)); n++) name = $"{copy} {n}){ext}";
+        return name;
     }
 
     /// <summary>True if the file differs from what we last synced — by size/mtime first, then hash.</summary>
@@ -697,6 +712,8 @@ public sealed class SyncEngine : IDisposable
         // checked.
         await using (var fs = new FileStream(part, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
+            // A part file longer than this file is left from another version, not a start of it.
+            if (fs.Length > e.Size) fs.SetLength(0);
             Stream sink = Options.DownloadBytesPerSecond > 0
                 ? new ThrottledStream(fs, Options.DownloadBytesPerSecond)
                 : fs;
@@ -954,6 +971,8 @@ public sealed class SyncEngine : IDisposable
         }
 
         var queue = remaining.Count;
+        // Each upload's reports carry the queue on, counting down as uploads finish.
+        Report(file: null, done: 0, total: 0, queue: queue, up: true);
         // At least one transfer runs even if ParallelTransfers is zero or negative.
         using var sem = new SemaphoreSlim(Math.Max(1, Options.ParallelTransfers));
         await Task.WhenAll(remaining.Select(async up =>
@@ -968,7 +987,7 @@ public sealed class SyncEngine : IDisposable
             catch (IOException ex)  { _errors[up.rel] = ex.Message; Log("error", up.rel, ex.Message); }
             catch (ArgumentException ex) { _errors[up.rel] = ex.Message; Log("error", up.rel, ex.Message); }
             catch (NotSupportedException ex) { _errors[up.rel] = ex.Message; Log("error", up.rel, ex.Message); }
-            finally { Interlocked.Decrement(ref queue); sem.Release(); }
+            finally { Report(file: null, done: 0, total: 0, queue: Interlocked.Decrement(ref queue), up: true); sem.Release(); }
         }));
     }
 
