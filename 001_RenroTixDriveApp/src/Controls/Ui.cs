@@ -129,8 +129,9 @@ public static class Ui
         meta.TextWrapping = TextWrapping.NoWrap;
         meta.TextTrimming = TextTrimming.CharacterEllipsis;
         meta.Margin = new Thickness(0, 3, 0, 0);
-        // For errors, detail replaces the meta text; a null detail keeps the text already built.
-        if (kind is "conflict" or "error") { meta.Foreground = Brush("Warning"); meta.Text = kind == "conflict" ? T("Sync conflict · Both versions kept", "تعارض مزامنة · تم الاحتفاظ بالنسختين") : (detail ?? meta.Text); }
+        // For errors, detail replaces the meta text; a null or empty detail keeps the text already
+        // built.
+        if (kind is "conflict" or "error") { meta.Foreground = Brush("Warning"); meta.Text = kind == "conflict" ? T("Sync conflict · Both versions kept", "تعارض مزامنة · تم الاحتفاظ بالنسختين") : (string.IsNullOrEmpty(detail) ? meta.Text : detail); }
         col.Children.Add(meta);
         Grid.SetColumn(col, 1);
         grid.Children.Add(col);

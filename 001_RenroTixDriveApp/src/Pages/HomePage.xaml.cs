@@ -107,12 +107,17 @@ public partial class HomePage : UserControl, IRefreshable
         AttentionTitle.Text = nearFull ? L.T("quota.full")
             : warn ? Ui.T("Files need your review", "هناك ملفات تحتاج إلى مراجعة")
             : L.T("quota.near");
-        AttentionSub.Text = nearFull || overAlmost
+        // The text and the button follow the title: a nearly full space leads only when nothing
+        // needs review.
+        var quota = nearFull || overAlmost && !warn;
+        AttentionSub.Text = quota
             ? L.T("quota.full.sub")
-            : Ui.T("Both versions are safe. Review the items that need attention.",
-                   "النسختان محفوظتان. راجع العناصر التي تحتاج إلى انتباه.");
-        BtnReview.Content = Ui.ButtonContent("arrow", nearFull || overAlmost ? L.T("home.more") : Ui.T("Review", "مراجعة"), "Primary");
-        BtnReview.Tag = nearFull || overAlmost ? "quota" : "";
+            : sync.Conflicts > 0 ? Ui.T("Both versions are safe. Review the items that need attention.",
+                   "النسختان محفوظتان. راجع العناصر التي تحتاج إلى انتباه.")
+            : Ui.T("Some files could not be synced. Review the items that need attention.",
+                   "تعذّرت مزامنة بعض الملفات. راجع العناصر التي تحتاج إلى انتباه.");
+        BtnReview.Content = Ui.ButtonContent("arrow", quota ? L.T("home.more") : Ui.T("Review", "مراجعة"), "Primary");
+        BtnReview.Tag = quota ? "quota" : "";
         // These are reset on every refresh because the missing-files branch below changes them.
         // Without the reset, the restore look would stay once the count drops to zero.
         BtnDeleteToo.Visibility = Visibility.Collapsed;

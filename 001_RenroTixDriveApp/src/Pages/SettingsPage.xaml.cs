@@ -284,6 +284,15 @@ public partial class SettingsPage : UserControl, IRefreshable
         var source = App.RootFolder;
         // Choosing the current folder again does nothing; sync is not stopped.
         if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase)) return;
+        // A folder inside the current one would be copied into itself without end, and the delete
+        // of the old folder would take the copy with it.
+        if (target.StartsWith(source.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        {
+            ConfirmDialog.Ask(Ui.T("Choose a folder outside the current RenroTix Drive folder.", "اختر مجلداً خارج مجلد RenroTix Drive الحالي."),
+                L.T("sync.move"), L.T("ok"), null, false);
+            return;
+        }
+        string? leftBehind = null;
 
         // All engines stop before anything on disk moves, so no transfer writes into the folder
         // while it is being moved.
@@ -301,9 +310,11 @@ public partial class SettingsPage : UserControl, IRefreshable
                 else
                 {
                     // The copy must finish before the delete. If the copy throws, the delete is
-                    // skipped and the source stays in place.
+                    // skipped and the source stays in place. Once the copy is whole the new folder
+                    // takes over, so a file held open in the old one only leaves part of it behind.
                     CopyDir(source, target);
-                    Directory.Delete(source, true);      // items outside the folder are never touched
+                    try { Directory.Delete(source, true); }      // items outside the folder are never touched
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { leftBehind = ex.Message; }
                 }
             }
             else Directory.CreateDirectory(target);
@@ -321,6 +332,7 @@ public partial class SettingsPage : UserControl, IRefreshable
             _s.RootFolder = target;
             _s.Save();
             Services.ExplorerIntegration.Register(target, "RenroTix Drive");
+            if (leftBehind != null) ConfirmDialog.Ask(L.F("err.generic", leftBehind), L.T("sync.move"), L.T("ok"), null, false);
         }
         catch (Exception ex) { ConfirmDialog.Ask(L.F("err.generic", ex.Message), L.T("sync.move"), L.T("ok"), null, false); }
         // Sync is restarted even when the move failed, because every engine was stopped above.

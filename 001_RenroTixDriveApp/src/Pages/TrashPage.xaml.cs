@@ -40,6 +40,8 @@ public partial class TrashPage : UserControl, IRefreshable
         try
         {
             var page = await App.S.Api.TrashAsync(s.Id);
+            // An answer for a space no longer chosen is dropped, so the rows are always this space's.
+            if (Space != s) return;
             // Newest deletions come first. Folders get an empty size cell, and a missing deletion
             // time shows as an empty string in the text.
             var rows = page.Entries
@@ -64,7 +66,14 @@ public partial class TrashPage : UserControl, IRefreshable
 
     private void Fail(string m) { Err.Text = m; Err.Visibility = Visibility.Visible; }
 
-    private void Space_Changed(object sender, SelectionChangedEventArgs e) => _ = LoadAsync();
+    private void Space_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        // The rows and Empty all belong to the space they were loaded for; a failed load of the
+        // new one must not leave them standing under its name.
+        List.ItemsSource = null;
+        BtnPurgeAll.IsEnabled = false;
+        _ = LoadAsync();
+    }
 
     private void List_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

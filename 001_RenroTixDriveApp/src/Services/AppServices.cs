@@ -63,7 +63,7 @@ public sealed class AppServices : IDisposable
     }
 
     private DriveApiClient NewClient(string server) =>
-        new DriveApiClient(server, Environment.MachineName, "windows");
+        new DriveApiClient(server, Environment.MachineName, "windows") { Language = Settings.Language };
 
     public bool IsSignedIn => Api.HasToken;
 

@@ -172,6 +172,7 @@ public sealed class SyncService : IDisposable
                 _s.Log.Write($"[{move.SpaceId}] folder move failed: {ex.Message}");
                 // Out of sync this time rather than with an empty cloud.
                 plan.Folders[move.SpaceId] = move.From;
+                failed.Add(move.SpaceId);
                 // A failed move leaves every brand-new space out, not just this one, so no new
                 // space starts against a layout that may be half moved and reports its cloud as
                 // empty.
@@ -463,7 +464,8 @@ public sealed class SyncService : IDisposable
         if (a.Kind == "error") _s.Notifier.Warn(L.F("toast.error", Path.GetFileName(a.Path)));
 
         // After a quiet spell, summarise the batch of changes that just finished.
-        _toastTimer ??= new System.Threading.Timer(_ =>
+        // Engines report on their own threads, so only one of them may create the timer.
+        lock (_lock) _toastTimer ??= new System.Threading.Timer(_ =>
         {
             var done = Interlocked.Exchange(ref _doneSinceToast, 0);
             // The count is reset even when no toast is shown, so changes made during a still-busy

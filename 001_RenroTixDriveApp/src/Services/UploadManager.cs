@@ -167,22 +167,31 @@ public sealed class UploadManager : IDisposable
             job.Phase = UploadPhase.Uploading;
             Changed?.Invoke();
             var progress = new Progress<UploadProgress>(p => {
-                job.CurrentFile = p.FileName;
-                job.BytesDone = p.BytesSent;
-                job.BytesTotal = p.TotalBytes;
-                job.FilesDone = p.CompletedFiles;
-                job.FilesTotal = p.TotalFiles;
+                lock (job)
+                {
+                    // Ticks run on the thread pool; one still queued when the upload has ended
+                    // must not undo the summary below.
+                    if (job.Phase != UploadPhase.Uploading) return;
+                    job.CurrentFile = p.FileName;
+                    job.BytesDone = p.BytesSent;
+                    job.BytesTotal = p.TotalBytes;
+                    job.FilesDone = p.CompletedFiles;
+                    job.FilesTotal = p.TotalFiles;
+                }
                 Changed?.Invoke();
             });
             var summary = await new CloudUploadService(_s.Api)
                 .UploadAsync(job.Space, folder, job.Paths, _s.Settings.UploadKbps * 1024L, progress, ct);
             // Totals come from the service's summary, not the last progress tick, so the final
             // display matches what was uploaded.
-            job.FilesTotal = job.FilesDone = summary.Files;
-            job.BytesDone = job.BytesTotal = summary.Bytes;
-            job.Renamed = summary.RenamedItems;
-            job.Phase = UploadPhase.Done;
-            job.CurrentFile = null;
+            lock (job)
+            {
+                job.FilesTotal = job.FilesDone = summary.Files;
+                job.BytesDone = job.BytesTotal = summary.Bytes;
+                job.Renamed = summary.RenamedItems;
+                job.Phase = UploadPhase.Done;
+                job.CurrentFile = null;
+            }
             return;
         }
 
@@ -231,6 +240,11 @@ public sealed class UploadManager : IDisposable
 
         void Refresh()
         {
+            lock (pending)
+            {
+            // Once the wait has ended the job's end state is set below, and a report still running
+            // on the engine's thread must not put it back to Uploading.
+            if (finished.Task.IsCompleted) return;
             // Capped at the total so a partial count that has not yet been reset cannot push the
             // bar past 100%.
             job.BytesDone = Math.Min(job.BytesTotal, confirmed + partial);
@@ -245,6 +259,7 @@ public sealed class UploadManager : IDisposable
                 : engine.State == SyncState.Offline
                     ? T("Upload waiting for the connection", "الرفع بانتظار الاتصال")
                     : retrying ? T("The server did not respond correctly — trying again…", "لم يستجب السيرفر بشكل صحيح — جارٍ إعادة المحاولة…") : null;
+            }
             Changed?.Invoke();
         }
 

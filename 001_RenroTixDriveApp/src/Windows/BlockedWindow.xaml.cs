@@ -43,7 +43,7 @@ public partial class BlockedWindow : Window
         else
         {
             Heading.Text = L.T("blocked.update");
-            Body.Text = L.F("blocked.update.sub", "1.1.3");
+            Body.Text = L.F("blocked.update.sub", AppServices.Version);
             if (PackageInfo.IsPackaged) BtnDownload.Content = Controls.Ui.T("Update in Microsoft Store", "التحديث من Microsoft Store");
             // The download button is shown only when there is an update URL for this install.
             BtnDownload.Visibility = string.IsNullOrEmpty(AppServices.UpdateUrlFor(_state.Links)) ? Visibility.Collapsed : Visibility.Visible;

@@ -473,6 +473,8 @@ public partial class InstallerWindow : Window
         ErrorText.Visibility = Visibility.Collapsed;
         FileText.Visibility = SizeText.Visibility = Visibility.Visible;
         PctText.Foreground = Hex.B("#1D6CF0");
+        // The failed stage's mark is drawn again, even when the retry reports the same stage.
+        _lastStage = -1;
         // An initial report is shown at 0%. The setup executable's own size is used as the total,
         // so the size line is never empty before the first real report arrives.
         Report(new Installer.Step(Installer.Stage.Preparing, 0, 0, new System.IO.FileInfo(Installer.SelfPath).Length));

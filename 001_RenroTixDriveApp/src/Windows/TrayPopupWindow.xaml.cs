@@ -84,7 +84,9 @@ public partial class TrayPopupWindow : Window
         var attention = sync.Conflicts > 0 || sync.ErrorCount > 0;
         NoticeBox.Visibility = attention || !string.IsNullOrEmpty(notice) ? Visibility.Visible : Visibility.Collapsed;
         NoticeTitle.Text = sync.Conflicts > 0 ? Ui.T("Sync conflict detected", "يوجد تعارض مزامنة") : Ui.T("Needs your attention", "يحتاج إلى انتباهك");
-        Notice.Text = attention ? Ui.T("Both versions are safe.", "النسختان محفوظتان.") : (notice ?? "");
+        Notice.Text = !attention ? (notice ?? "")
+            : sync.Conflicts > 0 ? Ui.T("Both versions are safe.", "النسختان محفوظتان.")
+            : Ui.T("Some files could not be synced.", "تعذّرت مزامنة بعض الملفات.");
         NoticeReview.Visibility = attention ? Visibility.Visible : Visibility.Collapsed;
 
         BtnPause.Content = Ui.ButtonContent(SyncControls.Icon(SyncControls.Current), SyncControls.Label(SyncControls.Current), "Text");
