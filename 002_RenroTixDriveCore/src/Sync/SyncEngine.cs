@@ -410,14 +410,14 @@ public sealed class SyncEngine : IDisposable
                 Blocked?.Invoke(this, denied);
                 await Task.Delay(TimeSpan.FromSeconds(30), ct);
             }
-            catch (ApiException full) when (full.IsBlockedByServer)
+            catch (ApiException blocked) when (blocked.IsBlockedByServer)
             {
                 // Over quota, or an account-level block. Neither clears with a retry.
                 // Back off long, and say why out loud; otherwise the sync just looks stuck.
                 State = SyncState.Error;
-                _errors["__blocked"] = full.Message;
-                _log("blocked by server: " + full.Code);
-                Blocked?.Invoke(this, full);
+                _errors["__blocked"] = blocked.Message;
+                _log("blocked by server: " + blocked.Code);
+                Blocked?.Invoke(this, blocked);
                 await Task.Delay(TimeSpan.FromMinutes(5), ct);
             }
             catch (Exception ex)
@@ -777,16 +777,15 @@ public sealed class SyncEngine : IDisposable
             newDirs.Add(rel);
         }
 
-        foreach (var file in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
+        foreach (var local in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
         {
-            var rel = ToRelative(file);
+            var rel = ToRelative(local);
             if (rel == "" || IsIgnored(rel)) continue;
             seen.Add(rel);
 
             // Never offered to this person, so never put there — even if it lived here.
             if (Hidden(rel)) { if (!known.ContainsKey(rel)) NoteReadOnly(rel, ReadOnlyText); continue; }
 
-            var local = file;
             // Untracked paths, and paths the index last saw as a folder, upload as new files with
             // no base hash.
             if (!known.TryGetValue(rel, out var ix) || ix.IsDir)
@@ -897,7 +896,7 @@ public sealed class SyncEngine : IDisposable
         // A PC that lost its files (a wiped disk, the wrong folder) makes nearly every
         // file look deleted. Past the threshold, hold the deletions until the user
         // confirms them.
-        var missing = gone.Where(g => !moved.Contains(g.Path)).ToList().Count(g => !g.IsDir);
+        var missing = gone.Where(g => !moved.Contains(g.Path)).Count(g => !g.IsDir);
         var total = known.Values.Count(k => !k.IsDir);
         // Hold only when the count passes the configured threshold and is also either at least 300
         // files or at least 30% of the tracked files: 90 missing of 300 tracked trips the 30% rule
