@@ -87,7 +87,7 @@ public partial class FilesPage : UserControl, IRefreshable
             "ادعُ أشخاصاً واختر مجلداتهم على renrotix.com");
         BtnClearSel.Content = Ui.T("Clear selection", "إلغاء التحديد");
         AllBox.ToolTip = Ui.T("Select all (Ctrl+A)", "تحديد الكل (Ctrl+A)");
-        AutomationProperties_SetName(AllBox, Ui.T("Select all", "تحديد الكل"));
+        SetAutomationName(AllBox, Ui.T("Select all", "تحديد الكل"));
         MiCopyLink.Header = Ui.T("Copy link", "نسخ الرابط");
         MiKeep.Header = Ui.T("Always keep on this PC", "الاحتفاظ دائمًا على هذا الجهاز");
 
@@ -104,7 +104,7 @@ public partial class FilesPage : UserControl, IRefreshable
         FillSpaces();
     }
 
-    private static void AutomationProperties_SetName(DependencyObject o, string name) =>
+    private static void SetAutomationName(DependencyObject o, string name) =>
         AutomationProperties.SetName(o, name);
 
     static string SpaceText(SpaceInfo sp) =>

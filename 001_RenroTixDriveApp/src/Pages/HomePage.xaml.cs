@@ -97,19 +97,19 @@ public partial class HomePage : UserControl, IRefreshable
             sync.IndexFor(s.Id)?.All().Where(x => !x.IsDir).Sum(x => x.LocalSize) ?? 0));
 
         // Attention card — only when something is actually wrong
-        var nearFull = personal.Any(s => s.Quota > 0 && s.Used >= s.Quota);
+        var full = personal.Any(s => s.Quota > 0 && s.Used >= s.Quota);
         // Quota > 0 leaves out spaces with no quota figure. For example, a quota of 100 GB with 91
         // GB used counts as nearly full, and 100 GB used counts as full.
-        var overAlmost = personal.Any(s => s.Quota > 0 && s.Used > s.Quota * 0.9);
+        var nearFull = personal.Any(s => s.Quota > 0 && s.Used > s.Quota * 0.9);
         var warn = sync.Conflicts > 0 || sync.ErrorCount > 0 || state is Core.Sync.SyncState.Offline or Core.Sync.SyncState.Error;
-        Attention.Visibility = warn || nearFull || overAlmost ? Visibility.Visible : Visibility.Collapsed;
+        Attention.Visibility = warn || full || nearFull ? Visibility.Visible : Visibility.Collapsed;
         // Title priority is full quota first, then review items, then near quota.
-        AttentionTitle.Text = nearFull ? L.T("quota.full")
+        AttentionTitle.Text = full ? L.T("quota.full")
             : warn ? Ui.T("Files need your review", "هناك ملفات تحتاج إلى مراجعة")
             : L.T("quota.near");
         // The text and the button follow the title: a nearly full space leads only when nothing
         // needs review.
-        var quota = nearFull || overAlmost && !warn;
+        var quota = full || nearFull && !warn;
         AttentionSub.Text = quota
             ? L.T("quota.full.sub")
             : sync.Conflicts > 0 ? Ui.T("Both versions are safe. Review the items that need attention.",
@@ -207,15 +207,13 @@ public partial class HomePage : UserControl, IRefreshable
                 "Small");
             usage.Margin = new Thickness(58, 0, 0, 0);
             card.Children.Add(usage);
-            // The click handlers below capture this local.
-            var space2 = space;
-            var row2 = new StackPanel
+            var buttons = new StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 Margin = new Thickness(0, 14, 0, 0),
             };
-            var showC = new Button
+            var openFolder = new Button
             {
                 Content = Ui.ButtonContent("folder", Ui.T("Open folder", "افتح المجلد"), "Text", false),
                 Height = 34,
@@ -223,7 +221,7 @@ public partial class HomePage : UserControl, IRefreshable
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = Ui.T("Open in File Explorer", "افتح في مستكشف الملفات"),
             };
-            showC.Click += (_, _) => AppServices.OpenFolder(sync.FolderFor(space2));
+            openFolder.Click += (_, _) => AppServices.OpenFolder(sync.FolderFor(space));
             var open = new Button
             {
                 Content = Ui.ButtonContent("arrow", Ui.T("Open", "فتح"), "OnPrimary"),
@@ -233,10 +231,10 @@ public partial class HomePage : UserControl, IRefreshable
                 Padding = new Thickness(14, 0, 12, 0),
                 ToolTip = Ui.T("Show these files in RenroTix Drive", "اعرض هذه الملفات داخل RenroTix Drive"),
             };
-            open.Click += (_, _) => (Window.GetWindow(this) as MainWindow)?.OpenSpace(space2);
-            row2.Children.Add(showC);
-            row2.Children.Add(open);
-            card.Children.Add(row2);
+            open.Click += (_, _) => (Window.GetWindow(this) as MainWindow)?.OpenSpace(space);
+            buttons.Children.Add(openFolder);
+            buttons.Children.Add(open);
+            card.Children.Add(buttons);
             Spaces.Children.Add(new Border
             {
                 Style = (Style)FindResource("Card"),
@@ -252,7 +250,7 @@ public partial class HomePage : UserControl, IRefreshable
         var items = sync.RecentActivity(4);
         Empty.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var x in items)
-            Recent.Children.Add(Ui.ActivityRow(x.Item1, x.Item2, x.Item3, x.Item4, x.Item5));
+            Recent.Children.Add(Ui.ActivityRow(x.at, x.kind, x.path, x.detail, x.space));
     }
 
     private void Upload_Click(object s, RoutedEventArgs e) =>

@@ -86,7 +86,7 @@ public partial class SettingsPage : UserControl, IRefreshable
         BtnPinChange.Content = L.T("sec.change");
         BtnLockNow.Content = L.T("sec.locknow");
         ScDevicesLink.Text = L.T("sec.devices");
-        AbVersion.Text = L.F("about.version", "1.1.3");
+        AbVersion.Text = L.F("about.version", AppServices.Version);
         AbCopyright.Text = L.T("about.copyright");
         BtnCheck.Content = L.T("about.check");
         BtnDownload.Content = L.T("blocked.download");

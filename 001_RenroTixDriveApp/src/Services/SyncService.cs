@@ -252,10 +252,9 @@ public sealed class SyncService : IDisposable
 
                 var engine = new SyncEngine(_s.Api, sp.Id, root, index, options,
                     line => _s.Log.Write($"[{sp.Id}] {line}"));
-                var space = sp;
                 engine.StateChanged += (_, _) => Changed?.Invoke();
                 engine.ProgressChanged += (_, _) => Changed?.Invoke();
-                engine.Activity += (_, a) => OnActivity(a, space);
+                engine.Activity += (_, a) => OnActivity(a, sp);
                 engine.Blocked += (_, ex) => Blocked?.Invoke(ex);
                 _engines[sp.Id] = (engine, index, sp);
 

@@ -152,7 +152,7 @@ public sealed class UploadManager : IDisposable
         var folder = CloudUploadService.NormalizeFolder(job.Folder);
         // A folder the engine ignores would never be uploaded by sync, so such targets go through
         // the web API even when an engine exists.
-        bool viaSync = engine != null && !engine.IsIgnored(folder == "" ? "" : folder);
+        bool viaSync = engine != null && !engine.IsIgnored(folder);
         job.ViaSync = viaSync;
 
         // Free space is clamped at 0 when Used exceeds Quota, e.g. quota 10 GB and used 12 GB
