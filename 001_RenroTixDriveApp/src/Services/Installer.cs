@@ -52,7 +52,7 @@ public static class Installer
     public static string SelfPath => Environment.ProcessPath
         ?? Process.GetCurrentProcess().MainModule!.FileName;
 
-    public static Version ThisVersion => new Version("1.1.3");
+    public static Version ThisVersion => new Version(AppServices.Version);
 
     /// <summary>
     /// Packaged builds are managed by the platform and never take this uninstall path.
@@ -149,7 +149,7 @@ public static class Installer
     public static async Task InstallAsync(Options o, string? language, IProgress<Step> progress, CancellationToken ct)
     {
         var stopwatch = Stopwatch.StartNew();
-        async Task PersistLag(int ms)
+        async Task PaceStep(int ms)
         {
             // Only the part of ms not already spent since the last step is waited. With 600 and
             // 250 ms elapsed, it waits 350 ms. If the step took longer, it does not wait. The
@@ -187,13 +187,13 @@ public static class Installer
 
         void AddShortcutsAndStart()
         {
-            var name = Ui.T("Sync your RenroTix cloud storage with this PC", "مزامنة التخزين السحابي في RenroTix مع هذا الجهاز");
+            var description = Ui.T("Sync your RenroTix cloud storage with this PC", "مزامنة التخزين السحابي في RenroTix مع هذا الجهاز");
             // The Start menu shortcut is always written, and the desktop one follows the option.
             // Turning the option off deletes an existing desktop icon.
-            CreateShortcut(StartMenuShortcut, InstalledExe, name, "");
+            CreateShortcut(StartMenuShortcut, InstalledExe, description, "");
 
             if (o.DesktopShortcut)
-                CreateShortcut(DesktopShortcut, InstalledExe, name, "");
+                CreateShortcut(DesktopShortcut, InstalledExe, description, "");
             else
                 TryDelete(DesktopShortcut);
 
@@ -233,7 +233,7 @@ public static class Installer
         // nothing after the copy takes the token, so what is done past it is never half undone.
         progress.Report(new Step(Stage.Preparing, 1, 0, total));
         await Task.Run(Prepare, ct);
-        await PersistLag(600);
+        await PaceStep(600);
         ct.ThrowIfCancellationRequested();
         // Copied beside the old program and moved over it only once whole, so a cancelled or
         // failed copy never leaves a broken program; FinishUninstall clears a ".new" left behind.
@@ -258,13 +258,13 @@ public static class Installer
             }, ct);
         }
         catch { TryDelete(side); throw; }
-        await PersistLag(400);
+        await PaceStep(400);
         progress.Report(new Step(Stage.Shortcuts, 90, total, total));
         AddShortcutsAndStart();
-        await PersistLag(500);
+        await PaceStep(500);
         progress.Report(new Step(Stage.Finishing, 96, total, total));
         RegisterLive();
-        await PersistLag(400);
+        await PaceStep(400);
         progress.Report(new Step(Stage.Done, 100, total, total));
     }
 
@@ -276,7 +276,7 @@ public static class Installer
             k.SetValue("DisplayName", DisplayName);
             // Must stay equal to ThisVersion, or Apps & features shows a different version from
             // the one installed.
-            k.SetValue("DisplayVersion", "1.1.3");
+            k.SetValue("DisplayVersion", AppServices.Version);
             k.SetValue("Publisher", "RenroTix");
             k.SetValue("DisplayIcon", $"\"{InstalledExe}\",0");
             k.SetValue("InstallLocation", InstallDir);
