@@ -32,7 +32,7 @@ public partial class InstallerWindow : Window
 
     private static string T(string en, string ar) => Ui.T(en, ar);
 
-    private static string V => "1.1.3";
+    private static string V => AppServices.Version;
 
     public InstallerWindow(string language)
     {

@@ -30,17 +30,17 @@ public partial class LockWindow : Window
 
     private void Unlock_Click(object sender, RoutedEventArgs e)
     {
-        var lk = App.S.Pin;
+        var pinLock = App.S.Pin;
         // Check the lockout before calling Verify so a locked state rejects input without spending
         // an attempt on it.
-        if (lk.LockedFor > TimeSpan.Zero) { Fail(L.F("sec.locked", PinDialog.Fmt(lk.LockedFor))); return; }
-        if (!lk.Verify(Pin.Password))
+        if (pinLock.LockedFor > TimeSpan.Zero) { Fail(L.F("sec.locked", PinDialog.Fmt(pinLock.LockedFor))); return; }
+        if (!pinLock.Verify(Pin.Password))
         {
             // The box is cleared on every failure so the next try starts empty.
             Pin.Password = "";
             // Verify can itself start a lockout, so LockedFor is read again after the failure to
             // show the wait time instead of a plain wrong-PIN message.
-            Fail(lk.LockedFor > TimeSpan.Zero ? L.F("sec.locked", PinDialog.Fmt(lk.LockedFor)) : L.T("sec.wrong"));
+            Fail(pinLock.LockedFor > TimeSpan.Zero ? L.F("sec.locked", PinDialog.Fmt(pinLock.LockedFor)) : L.T("sec.wrong"));
             return;
         }
         Pin.Password = "";

@@ -69,7 +69,7 @@ namespace RenroTix.Drive.App.Windows
             // Compare against the language from the previous call, before overwriting it. Only a
             // real language change rebuilds the cached pages. A plain text refresh in the same
             // language keeps them and their state.
-            bool layout = _uiLanguage != L.Lang;
+            bool languageChanged = _uiLanguage != L.Lang;
             _uiLanguage = L.Lang;
             FlowDirection = L.Flow;
 
@@ -92,7 +92,7 @@ namespace RenroTix.Drive.App.Windows
             // initials.
             ProfileName.Text = string.IsNullOrWhiteSpace(name) ? "RenroTix" : name;
             ProfileInitials.Text = Ui.Initials(ProfileName.Text);
-            VersionText.Text = "v1.1.3";
+            VersionText.Text = "v" + AppServices.Version;
             ProfileRow.ToolTip = Ui.T("Account", "الحساب");
             // The lock button shows only when a PIN is enabled.
             BtnLockNow.Visibility = App.S.Pin.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
@@ -103,7 +103,7 @@ namespace RenroTix.Drive.App.Windows
             SetDropHint();
 
             PageTitle.Text = TitleFor(_current);
-            if (layout)
+            if (languageChanged)
             {
                 // Cached pages were built in the old language and flow direction. Dropping them
                 // makes Navigate create fresh instances.

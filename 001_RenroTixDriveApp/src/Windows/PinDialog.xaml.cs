@@ -27,7 +27,7 @@ public partial class PinDialog : Window
         BtnCancel.Content = L.T("cancel");
         LblCurrent.Visibility = Current.Visibility = change ? Visibility.Visible : Visibility.Collapsed;
 
-        Loaded += (_, _) => (change ? (UIElement)Current : New).Focus();
+        Loaded += (_, _) => (change ? Current : New).Focus();
     }
 
     public static bool SetNew(Window owner) =>

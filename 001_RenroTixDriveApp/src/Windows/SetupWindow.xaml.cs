@@ -40,8 +40,8 @@ public partial class SetupWindow : Window
         OptPin.Content = L.T("setup.pin");
         OptStartup.IsChecked = App.S.Settings.LaunchAtStartup;
         OptNotify.IsChecked = App.S.Settings.Notifications;
-        T4.Text = L.T("first.title");
-        S4.Text = L.T("first.sub");
+        FirstTitle.Text = L.T("first.title");
+        FirstSub.Text = L.T("first.sub");
         // RunAsync's task completes on close, with true only after settings were saved in step 3.
         Closed += (_, _) => _tcs.TrySetResult(_done);
         Loaded += async (_, _) => await LoadSpacesAsync();
@@ -281,7 +281,7 @@ public partial class SetupWindow : Window
         FirstFile.Text = p?.CurrentFile is null ? "" : Path.GetFileName(p.CurrentFile);
         // The bar only fills once the engine is idle and has a last-sync time, so an idle state
         // before the first pass finishes isn't taken as done.
-        if (App.S.Sync.State == SyncState.Idle && App.S.Sync.LastSyncedAt is not null) { FirstProgress.IsIndeterminate = false; FirstProgress.Value = 100; T4.Text = L.T("state.idle"); }
+        if (App.S.Sync.State == SyncState.Idle && App.S.Sync.LastSyncedAt is not null) { FirstProgress.IsIndeterminate = false; FirstProgress.Value = 100; FirstTitle.Text = L.T("state.idle"); }
     });
 
     protected override void OnClosed(EventArgs e) { App.S.Sync.Changed -= OnSyncChanged; base.OnClosed(e); }

@@ -304,11 +304,11 @@ public partial class ShareWindow : Window
 
     List<string> Perms()
     {
-        var v = new List<string>();
-        if (PUpload.IsChecked == true) v.Add("upload");
-        if (PEdit.IsChecked == true) v.Add("edit");
-        if (PDelete.IsChecked == true) v.Add("delete");
-        return v;
+        var perms = new List<string>();
+        if (PUpload.IsChecked == true) perms.Add("upload");
+        if (PEdit.IsChecked == true) perms.Add("edit");
+        if (PDelete.IsChecked == true) perms.Add("delete");
+        return perms;
     }
 
     /// <summary>Every change sends the whole state back, so there is never
@@ -333,12 +333,12 @@ public partial class ShareWindow : Window
     async void Access_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (_rendering || _st?.Link is null) return;
-        var pub = (AccessBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "restricted";
+        var access = (AccessBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "restricted";
         // Stops the request when the choice already matches the link. This also covers the box
         // being set back to the same value after a failed call.
-        if (pub == _st.Link.Access) return;
-        await Act("access", access: pub,
-            duration: pub == "public" ? Sel(PublicDur) : null,
+        if (access == _st.Link.Access) return;
+        await Act("access", access: access,
+            duration: access == "public" ? Sel(PublicDur) : null,
             download: AllowDownload.IsChecked != false);
     }
 

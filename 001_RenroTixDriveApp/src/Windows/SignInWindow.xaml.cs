@@ -87,7 +87,7 @@ public partial class SignInWindow : Window
         BtnSignIn.IsDefault = !otp;
         BtnVerify.IsDefault = otp;
         Err.Visibility = Info.Visibility = Visibility.Collapsed;
-        (otp ? (Control)Code : Email).Focus();
+        (otp ? Code : Email).Focus();
     }
 
     /// <summary>

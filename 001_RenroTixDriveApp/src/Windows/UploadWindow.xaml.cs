@@ -67,11 +67,11 @@ public partial class UploadWindow : Window
             App.S.Uploads.Start(paths, spaces[0], destination?.Id == spaces[0].Id ? folder : "");
             return;
         }
-        var work = new UploadWindow(paths, destination, folder);
+        var window = new UploadWindow(paths, destination, folder);
         // A hidden owner is not assigned, so the dialog is not tied to a window that isn't on
         // screen.
-        if (owner is { IsVisible: true }) work.Owner = owner;
-        work.ShowDialog();
+        if (owner is { IsVisible: true }) window.Owner = owner;
+        window.ShowDialog();
     }
 
     private void Upload_Click(object sender, RoutedEventArgs e)

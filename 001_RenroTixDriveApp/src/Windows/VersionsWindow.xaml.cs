@@ -20,9 +20,9 @@ public partial class VersionsWindow : Window
     private readonly string _rel;
     private bool _busy;
     /// <summary>
-    /// V is null only for the current-version row, which hides Save and Restore through ActionVis.
+    /// Version is null only for the current-version row, which hides Save and Restore through ActionVis.
     /// </summary>
-    private sealed record Row(VersionInfo? V, string Label, string When, string SizeText, bool IsCurrent)
+    private sealed record Row(VersionInfo? Version, string Label, string When, string SizeText, bool IsCurrent)
     {
         public string Meta => When.Length > 0 ? When + " · " + SizeText : SizeText;
         public Visibility CurrentVis => IsCurrent ? Visibility.Visible : Visibility.Collapsed;
@@ -99,7 +99,7 @@ public partial class VersionsWindow : Window
     {
         // _busy and the disabled list prevent a second restore or save while one is running; rows
         // with no version are ignored.
-        if (_busy || (s as System.Windows.Controls.Button)?.Tag is not Row { V: { } v }) return;
+        if (_busy || (s as System.Windows.Controls.Button)?.Tag is not Row { Version: { } v }) return;
         if (!ConfirmDialog.Ask(Ui.T("The existing version will be kept in version history.",
                                     "ستبقى النسخة الموجودة محفوظة في سجل الإصدارات."),
                 Ui.T("Restore this version?", "استعادة هذا الإصدار؟"),
@@ -119,7 +119,7 @@ public partial class VersionsWindow : Window
 
     private async void RowSave_Click(object s, RoutedEventArgs e)
     {
-        if (_busy || (s as System.Windows.Controls.Button)?.Tag is not Row { V: { } v }) return;
+        if (_busy || (s as System.Windows.Controls.Button)?.Tag is not Row { Version: { } v }) return;
         var dlg = new SaveFileDialog { FileName = System.IO.Path.GetFileNameWithoutExtension(_rel) + " (version " + v.Id + ")" + System.IO.Path.GetExtension(_rel) };
         if (dlg.ShowDialog(this) != true) return;
         _busy = true; List.IsEnabled = false;
